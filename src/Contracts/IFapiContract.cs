@@ -1,0 +1,10 @@
+using System;
+
+namespace FapiProtocol.Core.Contracts
+{
+    public interface IFapiContract
+    {
+        int Id { get; }
+        Version Version { get; }
+    }
+}

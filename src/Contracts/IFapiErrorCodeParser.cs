@@ -1,0 +1,7 @@
+namespace FapiProtocol.Core.Contracts
+{
+    public interface IFapiErrorCodeParser
+    {
+        string ToErrorCodeDescription(int errorCode);
+    }
+}

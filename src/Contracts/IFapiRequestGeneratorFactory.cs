@@ -1,0 +1,9 @@
+using FapiAccessLayer.Abstractions;
+
+namespace FapiProtocol.Core.Contracts
+{
+    public interface IFapiRequestGeneratorFactory
+    {
+        IFapiRequestGenerator Create();
+    }
+}

@@ -1,0 +1,9 @@
+namespace FapiProtocol.Core.Exceptions
+{
+    public sealed class FapiDeviceNotConnectedException : FapiException
+    {
+        public FapiDeviceNotConnectedException() : base("Device is not connected.")
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace FapiProtocol.Core.Exceptions
+{
+    public sealed class ParStoreException : FapiException
+    {
+        public ParStoreException(string message) : base(message)
+        {
+        }
+    }
+}

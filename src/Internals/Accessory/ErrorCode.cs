@@ -1,0 +1,12 @@
+namespace FapiProtocol.Core.Internals.Accessory
+{
+    internal enum ErrorCode
+    {
+        InvalidEncodedFileFormat,
+        UnknownCodingScheme,
+        InputImageTooSmall,
+        InvalidMessageLength,
+        NonExistentInputFile,
+        InvalidCustomScheme
+    }
+}

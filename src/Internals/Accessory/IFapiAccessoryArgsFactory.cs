@@ -1,0 +1,7 @@
+namespace FapiProtocol.Core.Internals.Accessory
+{
+    internal interface IFapiAccessoryArgsFactory
+    {
+        FapiServiceInitializationArgs CreateFapiAccessoryInitializationArgs();
+    }
+}

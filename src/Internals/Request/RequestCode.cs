@@ -1,0 +1,10 @@
+namespace FapiProtocol.Core.Internals.Request
+{
+    internal enum RequestCode
+    {
+        CreateSession,
+        CloseSession,
+        ProgrammingRequest,
+        ProgrammingRequestFrag
+    }
+}
