@@ -3,7 +3,6 @@ using FapiProtocol.Core.Internals;
 using FapiProtocol.Core.Internals.Accessory;
 using ParStore.Api;
 using ParStore.Contracts;
-using DORVINIX.SAT.Fitting.DeviceAccess.FapiSerializer;
 using System.Numerics;
 using RENBEVIA.Foundation.Locator.Basic;
 

@@ -1,0 +1,6 @@
+namespace FapiProtocol.Core.Contracts
+{
+    public interface IFapiProtocolFunctionFactory
+    {
+    }
+}

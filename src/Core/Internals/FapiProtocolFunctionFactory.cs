@@ -1,0 +1,8 @@
+using FapiProtocol.Core.Contracts;
+
+namespace FapiProtocol.Core.Internals
+{
+    internal class FapiProtocolFunctionFactory : IFapiProtocolFunctionFactory
+    {
+    }
+}
