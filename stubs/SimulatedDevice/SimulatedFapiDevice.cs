@@ -30,6 +30,7 @@ namespace FapiProtocol.SimulatedDevice
         private readonly uint _protocolVersion;
         private readonly (byte Id, byte Major, byte Minor)[] _services;
         private byte _lastToken;
+        private int _transactionCounter;
 
         public SimulatedFapiDevice(DeviceLink link, int maximumPackageLength, uint protocolVersion, params (byte Id, byte Major, byte Minor)[] services)
         {
@@ -43,7 +44,6 @@ namespace FapiProtocol.SimulatedDevice
 
         public bool IsConnected { get; private set; } = true;
         public int MaximumPackageLength { get; }
-        public int TransactionCounter { get; private set; }
         public int SessionCount => _sessions.Count;
 
         public Task<bool> SendRequestAsync(byte[] request, int responseLength, CancellationToken cancellationToken)
@@ -181,7 +181,7 @@ namespace FapiProtocol.SimulatedDevice
 
         private byte[] ProgrammingAnswer(byte responseCode, byte token, IEnumerable<byte> body)
         {
-            return new[] { responseCode, token, (byte)TransactionCounter, (byte)(TransactionCounter >> 8) }.Concat(body).ToArray();
+            return new[] { responseCode, token, (byte)_transactionCounter, (byte)(_transactionCounter >> 8) }.Concat(body).ToArray();
         }
 
         private byte[] HandlePayload(Session session, byte[] payload)
@@ -242,7 +242,7 @@ namespace FapiProtocol.SimulatedDevice
             if (word[2] == 1)
             {
                 _values[(word[0], word[1])] = word[3];
-                TransactionCounter++;
+                _transactionCounter++;
             }
 
             _values.TryGetValue((word[0], word[1]), out var stored);

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using DORVINIX.SAT.CommunicationFramework.FapiFramework.CommHiAnalyzerProvider.Contracts;
 using FapiProtocol.Core.Exceptions;
 using FapiProtocol.Core.Internals.Analyzer;
@@ -23,7 +22,7 @@ namespace FapiProtocol.Core.Internals.Accessory
 
         private static Stream GetResourceStream(string resourceName)
         {
-            return typeof(FapiAccessoryProvider).GetTypeInfo().Assembly.GetManifestResourceStream(resourceName) ?? throw new ImageException();
+            return typeof(FapiAccessoryProvider).Assembly.GetManifestResourceStream(resourceName) ?? throw new ImageException();
         }
     }
 }
