@@ -49,8 +49,8 @@ namespace DORVINIX.SAT.Fitting.DeviceAccess.FapiFramework.Contracts
 
     public class FapiServiceDescriptor
     {
-        public int ServiceId { get; set; }
-        public int MajorVersion { get; set; }
-        public int MinorVersion { get; set; }
+        public int ServiceId { get; }
+        public int MajorVersion { get; }
+        public int MinorVersion { get; }
     }
 }
