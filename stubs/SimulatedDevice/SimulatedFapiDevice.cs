@@ -1,5 +1,6 @@
 // Stand-in for a hearing device at the other end of a FAPI link, GATT or PIP framed: sessions and tokens, fragments
 // both ways, the HMAC check, the protocol functions, the authentication and service commands on stored values.
+// A PIP link's key is dropped when the last handler stops its updates.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -81,6 +82,11 @@ namespace FapiProtocol.SimulatedDevice
             lock (_lock)
             {
                 _handlers.Remove(responseHandler);
+                if (_handlers.Count == 0)
+                {
+                    // The PIP link's session ends with its last handler, as a GATT session ends on close.
+                    _linkSession.Key = null;
+                }
             }
 
             return Task.FromResult(true);

@@ -38,7 +38,7 @@ namespace FapiProtocol.Core.Tests
         }
 
         [Fact]
-        public async Task PipConnection_DiscoversContractsAndAuthenticatesWithoutSession()
+        public async Task PipConnection_DiscoversContractsAndAuthenticatesWithoutSession_AndOpensAgainAfterClosing()
         {
             var client = _host.Pip(FapiTestHost.PipDevice());
 
@@ -47,6 +47,12 @@ namespace FapiProtocol.Core.Tests
             Assert.True(client.ConnectionActive);
             AssertDeviceContracts(client.DiscoveredFapiContracts.Select(c => (c.Id, c.Version)).ToArray());
             await Assert.ThrowsAsync<NotSupportedException>(() => client.GetTransactionCounterAsync(default));
+
+            Assert.True(await client.CloseConnectionAsync(default));
+            Assert.True(await client.OpenConnectionAsync(default));
+            var request = FapiTestHost.Request((1, 4, 1, 9), (1, 4, 0, 0));
+            Assert.True(await client.SendRequestAsync(request, default));
+            Assert.Equal(new[] { new byte[] { 1, 4, 9, 0 }, new byte[] { 1, 4, 9, 0 } }, FapiTestHost.Answers(request));
         }
 
         [Fact]
