@@ -31,6 +31,7 @@ namespace FapiProtocol.Core.Internals.Accessory
                 scheme = EncodingSchemeTable[encodingScheme];
             }
 
+            // ValidateScheme has moved HeaderLengthInBytes past a custom scheme's pixels.
             var pixelsLeft = pixels.Length / BytesPerPixel - HeaderLengthInBytes;
             if (messageLength == 0 || messageLength > pixelsLeft)
             {
