@@ -2,7 +2,10 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using DORVINIX.SAT.Fitting.DeviceAccess.FapiFramework.Contracts;
+using FapiProtocol.Core.Contracts;
 using FapiProtocol.Core.Exceptions;
+using FapiProtocol.Core.Internals.Accessory;
 using FapiProtocol.Core.Internals.Functions;
 using FapiProtocol.Core.Internals.Optimization;
 using FapiProtocol.Core.Internals.Request;
@@ -28,8 +31,8 @@ namespace FapiProtocol.Core.Internals
 
         #region construction
 
-        public GattFapiMultiClient(Accessory.IFapiAccessoryArgsFactory fapiAccessoryArgsFactory,
-            Contracts.IFapiSettingViewerFactory fapiSettingViewerFactory, Contracts.IFapiMessenger fapiMessenger,
+        public GattFapiMultiClient(IFapiAccessoryArgsFactory fapiAccessoryArgsFactory,
+            IFapiSettingViewerFactory fapiSettingViewerFactory, IFapiMessenger fapiMessenger,
             byte[] randomId)
             : base(fapiAccessoryArgsFactory, fapiMessenger, fapiSettingViewerFactory) => RandomId = randomId;
 
@@ -85,7 +88,7 @@ namespace FapiProtocol.Core.Internals
                 _sharedSessionKey = null;
                 _protocolVersion = 0;
                 _cachedDiscoveredFapiContracts =
-                    DiscoveredFapiContracts = Enumerable.Empty<Contracts.IFapiContract>();
+                    DiscoveredFapiContracts = Enumerable.Empty<IFapiContract>();
 
                 Log.Message("Closed FAPI connection.", _fapiMessenger.ToString());
                 return true;
@@ -102,15 +105,15 @@ namespace FapiProtocol.Core.Internals
             }
         }
 
-        protected override async Task<bool> ChopAndSendFapiRequestsAsync(DORVINIX.SAT.Fitting.DeviceAccess.FapiFramework.Contracts.FapiRequest
-                fapiRequest, CancellationToken cancellationToken)
+        protected override async Task<bool> ChopAndSendFapiRequestsAsync(FapiRequest fapiRequest,
+            CancellationToken cancellationToken)
         {
             var hasSucceeded = true;
 
             var requestData = fapiRequest
                 .Data.Select(d => d.Value)
                 .SelectMany(
-                    d => d.Data.OfType<DORVINIX.SAT.Fitting.DeviceAccess.FapiFramework.Contracts.FapiRequestData>())
+                    d => d.Data.OfType<FapiRequestData>())
                 .ToList();
 
             cancellationToken.ThrowIfCancellationRequested();
@@ -378,7 +381,7 @@ namespace FapiProtocol.Core.Internals
             if (!await IsSessionStillActiveAsync(cancellationToken))
             {
                 Log.Message("FAPI session was not active. Restoring...", _fapiMessenger.ToString());
-                _cachedDiscoveredFapiContracts = Enumerable.Empty<Models.FapiContract>();
+                _cachedDiscoveredFapiContracts = Enumerable.Empty<FapiContract>();
                 _sharedSessionKey = null;
                 return false;
             }
@@ -475,7 +478,7 @@ namespace FapiProtocol.Core.Internals
             try
             {
                 var body = new byte[response.Length - HeaderLength];
-                Array.Copy(response, 4, body, 0, body.Length);
+                Array.Copy(response, HeaderLength, body, 0, body.Length);
 
                 var packageResult = new byte[_fapiResponseFragment.Length + body.Length];
                 Array.Copy(_fapiResponseFragment, 0, packageResult, 0, _fapiResponseFragment.Length);
@@ -505,7 +508,7 @@ namespace FapiProtocol.Core.Internals
             try
             {
                 var body = new byte[response.Length - HeaderLength];
-                Array.Copy(response, 4, body, 0, body.Length);
+                Array.Copy(response, HeaderLength, body, 0, body.Length);
                 _fapiResponseFragment = body;
             }
             finally
