@@ -1,3 +1,5 @@
+using FapiProtocol.Core.Models;
+
 namespace FapiProtocol.Core.Exceptions
 {
     public abstract class FapiAuthenticationException : FapiException
@@ -12,14 +14,14 @@ namespace FapiProtocol.Core.Exceptions
 
     public sealed class FapiAuthenticationFailedException : FapiAuthenticationException
     {
-        public FapiAuthenticationFailedException() : base(11)
+        public FapiAuthenticationFailedException() : base((int)FapiErrorCode.ErrorAuthFailed)
         {
         }
     }
 
     public sealed class FapiAuthenticationInvalidException : FapiAuthenticationException
     {
-        public FapiAuthenticationInvalidException() : base(12)
+        public FapiAuthenticationInvalidException() : base((int)FapiErrorCode.ErrorAuthInvalid)
         {
         }
     }
@@ -36,7 +38,7 @@ namespace FapiProtocol.Core.Exceptions
 
     public sealed class FapiCertificateExpiredException : FapiAuthenticationException
     {
-        public FapiCertificateExpiredException() : base(13)
+        public FapiCertificateExpiredException() : base((int)FapiErrorCode.ErrorCertExpired)
         {
         }
     }

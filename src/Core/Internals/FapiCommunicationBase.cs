@@ -194,8 +194,8 @@ namespace FapiProtocol.Core.Internals
                 return false;
             }
 
-            var protocolVersionResponse = fapiResponse.Take(4).ToArray();
-            var serviceCountResponse = fapiResponse.Skip(4).Take(4).ToArray();
+            var protocolVersionResponse = fapiResponse.Take(protocolVersionRequest.ResponseLength).ToArray();
+            var serviceCountResponse = fapiResponse.Skip(protocolVersionRequest.ResponseLength).Take(serviceCountRequest.ResponseLength).ToArray();
 
             _protocolVersion = protocolVersionRequest.ResolveProtocolVersion(protocolVersionResponse);
             _serviceCount = serviceCountRequest.ResolveServiceCount(serviceCountResponse);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using FapiProtocol.Core.Exceptions;
+using FapiProtocol.Core.Models;
 using DORVINIX.SAT.CommunicationFramework.FapiFramework.CommHiAnalyzerProvider.Contracts;
 
 namespace FapiProtocol.Core.Internals.Functions
@@ -34,11 +35,11 @@ namespace FapiProtocol.Core.Internals.Functions
                     }
 
                     return _diffieHellmanCalculation.CalculateSharedKey(answerData.Skip(4).ToArray());
-                case 11:
+                case (byte)FapiErrorCode.ErrorAuthFailed:
                     throw new FapiAuthenticationFailedException();
-                case 12:
+                case (byte)FapiErrorCode.ErrorAuthInvalid:
                     throw new FapiAuthenticationInvalidException();
-                case 13:
+                case (byte)FapiErrorCode.ErrorCertExpired:
                     throw new FapiCertificateExpiredException();
                 default:
                     throw new FapiUnknownAuthenticationErrorException(answerData[0]);

@@ -10,7 +10,7 @@ namespace FapiProtocol.Core.Internals.Functions
 
         internal byte ResolveServiceCount(byte[] answerData)
         {
-            return answerData.Length == 4 ? answerData[0] : (byte)0;
+            return answerData.Length == ResponseLength ? answerData[0] : (byte)0;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace FapiProtocol.Core.Internals.Functions
 
         internal uint ResolveProtocolVersion(byte[] answerData)
         {
-            return answerData.Length == 4 ? BitConverter.ToUInt32(answerData, 0) : 0;
+            return answerData.Length == ResponseLength ? BitConverter.ToUInt32(answerData, 0) : 0;
         }
     }
 }
