@@ -102,7 +102,7 @@ namespace FapiProtocol.Core.Internals
                         }
 
                         _sharedSessionKey = authenticateRequest.GetSharedSessionKey(fapiResponse);
-                        Log.Message($"Share session key is available.", _fapiMessenger.ToString());
+                        Log.Message("Share session key is available.", _fapiMessenger.ToString());
                         return true;
                     }, TaskContinuationOptions.ExecuteSynchronously);
 
@@ -179,7 +179,7 @@ namespace FapiProtocol.Core.Internals
         {
             if (_cachedDiscoveredFapiContracts != null && _cachedDiscoveredFapiContracts.Any())
             {
-                Log.Message($"Do not discover Protocol Version and services as cached is available.", _fapiMessenger.ToString());
+                Log.Message("Do not discover Protocol Version and services as cached is available.", _fapiMessenger.ToString());
                 DiscoveredFapiContracts = _cachedDiscoveredFapiContracts;
                 return true;
             }

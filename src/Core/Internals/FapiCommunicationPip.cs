@@ -45,7 +45,7 @@ namespace FapiProtocol.Core.Internals
                 await StopFapiResponses(cancellationToken);
                 
                 _sharedSessionKey = null;
-                _protocolVersion = default(byte);
+                _protocolVersion = 0;
                 _cachedDiscoveredFapiContracts = DiscoveredFapiContracts = Enumerable.Empty<IFapiContract>();
                 
                 Log.Message("Closed FAPI connection.", _fapiMessenger.ToString());
@@ -178,8 +178,7 @@ namespace FapiProtocol.Core.Internals
 
             try
             {
-                var baSigner = CalculateHmac(data);
-                return await SendFapiRequestAsync(AppendHmacToFapiPayload(data, baSigner), responseLength, cancellationToken);
+                return await SendFapiRequestAsync(AppendHmacToFapiPayload(data, CalculateHmac(data)), responseLength, cancellationToken);
             }
             finally
             {

@@ -12,7 +12,7 @@ namespace FapiProtocol.Core.Internals
             {
                 if (Enum.IsDefined(typeof(FapiErrorCode), (byte)errorCode))
                 {
-                    return $"{errorCode}: {(FapiErrorCode)(byte)errorCode}";
+                    return $"{errorCode}: {(FapiErrorCode)errorCode}";
                 }
 
                 return $"{errorCode}: UndefinedError";
