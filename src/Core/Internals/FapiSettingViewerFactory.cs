@@ -46,15 +46,15 @@ namespace FapiProtocol.Core.Internals
 
                 string categoryProtocolError = "[FAPI] Protocol: Error [v1]";
                 
-                Dictionary<string, string> csDictionaryProtocolError = new Dictionary<string, string>
+                Dictionary<string, string> protocolErrorProperties = new Dictionary<string, string>
                 {
                     { "Error code", _fapiErrorCodeParser.ToErrorCodeDescription(fapiError) }
                 };
                 
-                _appCenterTracker?.TrackEvents(categoryProtocolError, csDictionaryProtocolError);
+                _appCenterTracker?.TrackEvents(categoryProtocolError, protocolErrorProperties);
                 
                 var listFapiProtocolErrors = string.Join("; ",
-                    from kvp in csDictionaryProtocolError
+                    from kvp in protocolErrorProperties
                     select kvp.Key + ": " + kvp.Value);
                 
                 Log.Message($"[APP CENTER] {categoryProtocolError}: {listFapiProtocolErrors}\n");
