@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using FapiProtocol.Core.Contracts;
 using FapiProtocol.Core.Internals.Accessory;
 using FapiProtocol.Core.Models;
-using FapiProtocol.SimulatedDevice;
 using Microsoft.Extensions.DependencyInjection;
 using ParStore.Contracts;
 using Xunit;

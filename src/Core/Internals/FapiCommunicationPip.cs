@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using FapiAccessLayer;
-using FapiAccessLayer.Abstractions;
 using FapiProtocol.Core.Contracts;
 using FapiProtocol.Core.Exceptions;
 using FapiProtocol.Core.Internals.Accessory;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using DORVINIX.SAT.CommunicationFramework.FapiFramework.CommHiAnalyzerProvider.Contracts;
 using DORVINIX.SAT.Fitting.DeviceAccess.FapiFramework.Contracts;
 
 namespace FapiProtocol.Core.Internals.Optimization
