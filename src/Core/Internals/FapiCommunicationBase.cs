@@ -90,7 +90,7 @@ namespace FapiProtocol.Core.Internals
             {
                 byte[] byteRequest = null;
                 var authenticateRequest = ProtocolFunction.Authentication(ServiceArgs.CertificateProvider, ServiceArgs.CommHiAnalyzerProvider, ServiceArgs.EcdsaCalculation, ServiceArgs.DiffieHellmanCalculation);
-                var result = await Task.Run(() => byteRequest = authenticateRequest.ToBytes().ToArray(), cancellationToken)
+                var result = await Task.Run(() => byteRequest = authenticateRequest.ToBytes(), cancellationToken)
                     .ContinueWith(async (setupTask) => await SendRequestAsync(byteRequest, authenticateRequest.ResponseLength, cancellationToken), TaskContinuationOptions.ExecuteSynchronously)
                     .ContinueWith(executionTask =>
                     {
