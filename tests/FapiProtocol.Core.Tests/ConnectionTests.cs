@@ -74,7 +74,7 @@ namespace FapiProtocol.Core.Tests
         }
 
         [Fact]
-        public async Task CloseConnection_EndsTheSession_AndNeedsAConnectedDevice()
+        public async Task CloseConnection_EndsTheSession_ReportsARefusedClose_AndNeedsAConnectedDevice()
         {
             var device = FapiTestHost.GattDevice();
             var client = _host.Gatt(device);
@@ -83,6 +83,10 @@ namespace FapiProtocol.Core.Tests
             Assert.True(await client.CloseConnectionAsync(default));
             Assert.False(client.ConnectionActive);
             Assert.Equal(0, device.SessionCount);
+
+            Assert.True(await client.OpenConnectionAsync(default));
+            device.ExpireSessions(false);
+            Assert.False(await client.CloseConnectionAsync(default));
 
             device.Disconnect();
             await Assert.ThrowsAsync<FapiDeviceNotConnectedException>(() => client.CloseConnectionAsync(default));

@@ -82,7 +82,7 @@ namespace FapiProtocol.Core.Internals
 
                 Log.Message("Closing FAPI connection.", _fapiMessenger.ToString());
 
-                await SendCloseSessionRequest(cancellationToken);
+                var sessionClosed = await SendCloseSessionRequest(cancellationToken);
                 await StopFapiResponses(cancellationToken);
 
                 _sharedSessionKey = null;
@@ -90,8 +90,8 @@ namespace FapiProtocol.Core.Internals
                 _cachedDiscoveredFapiContracts =
                     DiscoveredFapiContracts = Enumerable.Empty<IFapiContract>();
 
-                Log.Message("Closed FAPI connection.", _fapiMessenger.ToString());
-                return true;
+                Log.Message(sessionClosed ? "Closed FAPI connection." : "Closing FAPI session failed.", _fapiMessenger.ToString());
+                return sessionClosed;
             }
             catch (FapiException ex)
             {
