@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using FapiProtocol.Core.Exceptions;
 using FapiProtocol.Core.Internals.Functions;
@@ -41,6 +42,8 @@ namespace FapiProtocol.Core.Tests
         public async Task PipConnection_DiscoversContractsAndAuthenticatesWithoutSession_AndOpensAgainAfterClosing()
         {
             var client = _host.Pip(FapiTestHost.PipDevice());
+            // Not yet listening, the client hears no answer: the caller's cancellation ends the wait.
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.SendRequestAsync(ProtocolFunction.ProtocolVersion().ToBytes(), 4, new CancellationTokenSource(100).Token));
 
             Assert.True(await client.OpenConnectionAsync(default));
 

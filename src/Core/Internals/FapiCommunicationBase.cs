@@ -278,6 +278,7 @@ namespace FapiProtocol.Core.Internals
                     _responseTcs.TrySetException(new NoFapiResponseReceivedException($"Exceeded timeout of {SendTimeoutInMs} ms. Request was {BitConverter.ToString(data)}."));
                 });
                 _responseTcs = new TaskCompletionSource<byte[]>();
+                using var cancelRegistration = cancellationToken.Register(() => _responseTcs.TrySetCanceled(cancellationToken));
 
                 if (!await _fapiMessenger.SendRequestAsync(data, responseLength, cancelToken.Token))
                 {

@@ -724,7 +724,7 @@ namespace FapiProtocol.Core.Internals
                     return true;
                 }
 
-                _sessionStartTcs = new TaskCompletionSource<bool>(cancellationToken);
+                _sessionStartTcs = new TaskCompletionSource<bool>();
 
                 var success = await SendFapiRequestAsync(GetInitializeSessionRequest(), 8, cancellationToken) !=
                               null;
@@ -732,7 +732,7 @@ namespace FapiProtocol.Core.Internals
                 Log.Message(success ? "Session Open request was successful." : "Session Open request failed.",
                     _fapiMessenger.ToString());
 
-                return success && await _sessionStartTcs.Task;
+                return success && await _sessionStartTcs.Task.WaitAsync(cancellationToken);
             }
             catch (Exception ex)
             {
