@@ -78,7 +78,7 @@ namespace FapiProtocol.Core.Internals
 
             try
             {
-                _sessionClosedRequested = true;
+                _sessionClosedRequested = _sessionInitiated;
 
                 Log.Message("Closing FAPI connection.", _fapiMessenger.ToString());
 
