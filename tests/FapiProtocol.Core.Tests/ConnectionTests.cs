@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using DORVINIX.SAT.CommunicationFramework.FapiFramework.CommHiAnalyzerProvider;
+using DORVINIX.SAT.CommunicationFramework.FapiFramework.CommHiAnalyzerProvider.Contracts;
 using FapiProtocol.Core.Exceptions;
 using FapiProtocol.Core.Internals.Functions;
 using Version = System.Version;
@@ -15,15 +17,18 @@ namespace FapiProtocol.Core.Tests
         private readonly FapiTestHost _host = new FapiTestHost();
 
         [Fact]
-        public async Task GattSession_GetsATokenAndAnswersByteRequests()
+        public async Task GattSession_GetsATokenAndAnswersByteRequests_AndAuthenticatesOnceForConcurrentCalls()
         {
-            var client = _host.Gatt(FapiTestHost.GattDevice());
+            var diffieHellman = new CountingDiffieHellmanCalculation();
+            var client = new FapiTestHost(diffieHellmanCalculation: diffieHellman).Gatt(FapiTestHost.GattDevice());
             await Assert.ThrowsAsync<FapiNotActiveException>(() => client.SendRequestAsync(FapiTestHost.Request((1, 1, 0, 0)), default));
 
             Assert.True(await client.OpenSessionAsync(default));
             var answer = await client.SendRequestAsync(ProtocolFunction.ProtocolVersion().ToBytes(), 4, default);
 
             Assert.Equal(BitConverter.GetBytes(3u), answer);
+            Assert.Equal(new[] { true, true }, await Task.WhenAll(client.AuthenticateAsync(default), client.AuthenticateAsync(default)));
+            Assert.Equal(1, diffieHellman.KeyPairCount);
         }
 
         [Fact]
@@ -93,6 +98,23 @@ namespace FapiProtocol.Core.Tests
 
             device.Disconnect();
             await Assert.ThrowsAsync<FapiDeviceNotConnectedException>(() => client.CloseConnectionAsync(default));
+        }
+
+        private class CountingDiffieHellmanCalculation : IDiffieHellmanCalculation
+        {
+            private readonly DiffieHellmanCalculation _calculation = new DiffieHellmanCalculation();
+
+            public int KeyPairCount { get; private set; }
+
+            public void GenerateKeyPair()
+            {
+                KeyPairCount++;
+                _calculation.GenerateKeyPair();
+            }
+
+            public byte[] GetAnalyzingString() => _calculation.GetAnalyzingString();
+
+            public byte[] CalculateSharedKey(byte[] publicKey) => _calculation.CalculateSharedKey(publicKey);
         }
 
         private static void AssertDeviceContracts((int Id, Version Version)[] contracts)

@@ -25,7 +25,7 @@ namespace FapiProtocol.Core.Tests
     {
         public static readonly (byte Id, byte Major, byte Minor)[] Services = { (1, 2, 0), (7, 1, 3) };
 
-        public FapiTestHost(IAppCenterTracker appCenterTracker = null)
+        public FapiTestHost(IAppCenterTracker appCenterTracker = null, IDiffieHellmanCalculation diffieHellmanCalculation = null)
         {
             var serviceCollection = new BasicServiceCollection();
             FapiProtocolModule.RegisterClasses(serviceCollection);
@@ -37,6 +37,11 @@ namespace FapiProtocol.Core.Tests
             if (appCenterTracker != null)
             {
                 serviceCollection.RegisterInstance(appCenterTracker);
+            }
+
+            if (diffieHellmanCalculation != null)
+            {
+                serviceCollection.RegisterInstance(diffieHellmanCalculation);
             }
 
             Provider = serviceCollection.BuildServiceProvider();

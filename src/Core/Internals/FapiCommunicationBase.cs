@@ -88,6 +88,11 @@ namespace FapiProtocol.Core.Internals
             InitFapiServiceParameters();
             try
             {
+                if (IsAuthenticated())
+                {
+                    return true;
+                }
+
                 byte[] byteRequest = null;
                 var authenticateRequest = ProtocolFunction.Authentication(ServiceArgs.CertificateProvider, ServiceArgs.CommHiAnalyzerProvider, ServiceArgs.EcdsaCalculation, ServiceArgs.DiffieHellmanCalculation);
                 var result = await Task.Run(() => byteRequest = authenticateRequest.ToBytes(), cancellationToken)
