@@ -43,6 +43,7 @@ namespace FapiProtocol.Core.Tests
             AssertCodingError(ErrorCode.InvalidMessageLength, Image(16, Header(0, 0)));
             AssertCodingError(ErrorCode.InvalidMessageLength, Image(16, Header(0, 9)));
             AssertCodingError(ErrorCode.InvalidCustomScheme, Image(16, Header(4, 2), (new byte[] { 2, 2, 2, 3 }, Uniform)));
+            AssertCodingError(ErrorCode.InvalidCustomScheme, Image(16, Header(4, 2), (new byte[] { 255, 255, 255, 11 }, Uniform)));
         }
 
         private static void AssertCodingError(ErrorCode errorCode, Stream image)

@@ -34,7 +34,7 @@ namespace FapiProtocol.Core.Internals.Accessory
         {
             if (scheme == null) return "[]";
             var text = scheme.Aggregate("[", (current, field) => current + field + ",");
-            return text.Remove(text.Length - 1) + "]";
+            return text.TrimEnd(',') + "]";
         }
 
         protected static byte ExtractBits(byte number, int length, int offset)
@@ -50,7 +50,7 @@ namespace FapiProtocol.Core.Internals.Accessory
 
         protected void ValidateScheme(byte[] scheme)
         {
-            if (scheme == null || scheme.Length < 4 || scheme.Aggregate((byte temp, byte x) => (byte)(temp + x)) != 8)
+            if (scheme == null || scheme.Length != 4 || scheme.Sum(x => x) != 8)
             {
                 throw new CodingException(ErrorCode.InvalidCustomScheme, "The specified coding scheme " + FormatScheme(scheme) + " is invalid");
             }
