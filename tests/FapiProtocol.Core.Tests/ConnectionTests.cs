@@ -41,6 +41,7 @@ namespace FapiProtocol.Core.Tests
             Assert.True(client.ConnectionActive);
             AssertDeviceContracts(client.DiscoveredFapiContracts.Select(c => (c.Id, c.Version)).ToArray());
             AssertDeviceContracts(FapiTestHost.Services.Select(s => ((int)s.Id, FapiRepository.GetContractVersion(s.Id))).ToArray());
+            Assert.Contains(new FapiServiceDto("Fitting", 1, new Version(2, 0)), FapiRepository.AvailableFapiServices.ToHashSet());
         }
 
         [Fact]
